@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace PrivoTix
+{
+    public partial class App : Application
+    {
+    }
+}
