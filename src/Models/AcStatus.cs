@@ -1,0 +1,3 @@
+namespace PrivoTix.Models;
+
+public record AcStatus(bool AcReady);

@@ -1,0 +1,3 @@
+namespace PrivoTix.Models;
+
+public record AuthResult(string AccessToken, UserSession User);

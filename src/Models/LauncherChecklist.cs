@@ -1,0 +1,3 @@
+namespace PrivoTix.Models;
+
+public record LauncherChecklist(bool AnticheatInstalled, bool AnticheatClientOpen);

@@ -1,0 +1,3 @@
+namespace PrivoTix.Models;
+
+public record LauncherHeartbeat(int IntervalSeconds, string? ActiveMatchId, string? LauncherHold);

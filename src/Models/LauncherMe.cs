@@ -1,0 +1,3 @@
+namespace PrivoTix.Models;
+
+public record LauncherMe(bool Linked);
