@@ -363,6 +363,9 @@ public class MainViewModel : ViewModelBase
                 // The match already acted on is sent back, not the backend's active one, so the
                 // server sees what this launcher entered.
                 var hb = await _matchLaunch.SendHeartbeatAsync(token, _autoEnteredMatchId, checklist);
+                // A logout while the request was out ends the loop before its answer restores match
+                // state.
+                if (stop.IsCancellationRequested) break;
                 // A zero or negative interval from the server is ignored, keeping the previous
                 // value (30 seconds at first).
                 if (hb.IntervalSeconds > 0)
@@ -437,6 +440,8 @@ public class MainViewModel : ViewModelBase
                 // Only a failure to open the link is caught here, so it gets its own message
                 // instead of the server-error one.
                 _deepLink.Open(launch.DeepLink);
+                // Recorded like an auto-entry, so the next heartbeat does not enter this match again.
+                _autoEnteredMatchId = _activeMatchId;
                 LaunchFeedback = "Abrindo o BlackSecurity…";
                 Home.SetLaunchFeedback(LaunchFeedback);
             }

@@ -103,13 +103,33 @@ public class PlayerJobTests
 
         await LinkAsync(stub, launcher);
         var entering = launcher.EnterMatchCommand.ExecuteAsync();
-        await Until(() => deepLink.Opened.Any(uri => uri.StartsWith("blacksecurity://join?match=M1&")));
-        var ticket = HttpUtility.ParseQueryString(new Uri(deepLink.Opened.First(uri => uri.StartsWith("blacksecurity://"))).Query)["ticket"];
-        await stub.Http.PostAsync($"/stub/anticheat?ticket={ticket}", null);
-
+        await ReadyAsync("M1", 1);
         await entering;
         Assert.Equal("Anticheat ativo. Pode entrar na partida.", launcher.LaunchFeedback);
+
+        // M2 starts while the player reopens the anticheat, so the heartbeat leaves it to the
+        // button; once entered by hand, the next heartbeat does not enter it again.
+        entering = launcher.EnterMatchCommand.ExecuteAsync();
+        await Until(() => deepLink.Opened.Count(uri => uri.StartsWith("blacksecurity://join?match=M1&")) == 2);
+        await stub.Http.PostAsJsonAsync("/stub/players/Eva/match", new { activeMatchId = "M2" });
+        await Task.Delay(2000);
+        await ReadyAsync("M1", 2);
+        await entering;
+        Assert.Equal("ENTRAR NA PARTIDA", launcher.EnterButtonText);
+        entering = launcher.EnterMatchCommand.ExecuteAsync();
+        await ReadyAsync("M2", 1);
+        await entering;
+        Assert.Equal("REABRIR ANTICHEAT", launcher.EnterButtonText);
+        await Task.Delay(2000);
+        Assert.Single(deepLink.Opened, uri => uri.StartsWith("blacksecurity://join?match=M2&"));
         await launcher.LogoutCommand.ExecuteAsync();
+
+        async Task ReadyAsync(string match, int opened)
+        {
+            await Until(() => deepLink.Opened.Count(uri => uri.StartsWith($"blacksecurity://join?match={match}&")) == opened);
+            var ticket = HttpUtility.ParseQueryString(new Uri(deepLink.Opened.Last(uri => uri.StartsWith("blacksecurity://"))).Query)["ticket"];
+            await stub.Http.PostAsync($"/stub/anticheat?ticket={ticket}", null);
+        }
     }
 
     [Fact]
