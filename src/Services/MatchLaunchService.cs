@@ -19,7 +19,7 @@ public class MatchLaunchService : IMatchLaunchService
 
     public Task LinkBlackSecurityAsync(string accessToken, string linkCode) =>
         SendAsync<object>(HttpMethod.Post, "/launcher/link", accessToken,
-            new { linkCode = linkCode.Trim(), orgSlug = AppConfig.BlackSecurityOrgSlug });
+            new { linkCode, orgSlug = AppConfig.BlackSecurityOrgSlug });
 
     public Task<MatchLaunch?> RequestEnterMatchAsync(string accessToken) =>
         SendAsync<MatchLaunch>(HttpMethod.Post, "/launcher/enter-match", accessToken);
