@@ -13,8 +13,8 @@ public static class AppConfig
 {
     /// <summary>Versão do assembly sem o metadata de build (ex.: "1.0.129").</summary>
     public static string LauncherVersion { get; } =
-        (System.Reflection.Assembly.GetExecutingAssembly()
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?
+        (Assembly.GetExecutingAssembly()
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?
             .InformationalVersion ?? "0.0.0")
         .Split('+')[0];
 
